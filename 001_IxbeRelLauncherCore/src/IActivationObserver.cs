@@ -1,0 +1,9 @@
+/*
+ * Callback contract notified with an ActivationCheckpoint as activation reaches it.
+ */
+namespace IxbeRel.Launcher.Core;
+
+public interface IActivationObserver
+{
+    void Reached(ActivationCheckpoint checkpoint);
+}
