@@ -103,9 +103,10 @@ public sealed class InstallationLock : IDisposable
     private static bool IsSharingViolation(Exception exception)
     {
         // OpenExclusive wraps the original IOException, so GetBaseException reaches the inner
-        // exception, whose HResult carries the system error code in its low 16 bits.
+        // exception, whose HResult carries the system error code in its low 16 bits: 32 or 33 on
+        // Windows, and 11 (EWOULDBLOCK from the file lock) on Unix.
         var hresult = exception.GetBaseException().HResult & 0xFFFF;
-        return hresult == 32 || hresult == 33;
+        return hresult == 32 || hresult == 33 || (!OperatingSystem.IsWindows() && hresult == 11);
     }
 
     private static FileStream OpenExclusive(string path, string message)

@@ -99,7 +99,8 @@ public enum SelfUpdatePhase
 {
     Prepared,
     AwaitingConfirmation,
-    Failed
+    Failed,
+    AwaitingRestart
 }
 
 public interface ISelfUpdateProcessStarter

@@ -624,7 +624,7 @@ public sealed class ReleaseInstaller
     /// schema or phase, a malformed id, or Activating without a candidate, is reported as null,
     /// which callers treat as having no state.
     /// </summary>
-    private ActivationState? ReadStateLenient()
+    internal ActivationState? ReadStateLenient()
     {
         try
         {

@@ -71,7 +71,7 @@ public sealed class SelfUpdateCoordinator
         // Blocked is returned only when the very descriptor that failed is offered again. A
         // descriptor with a different hash proceeds past this point.
         if (failed is not null && StringComparer.Ordinal.Equals(failed.CandidateDescriptorSha256, verified.DescriptorSha256)) return new(SelfUpdateDisposition.Blocked, "This launcher candidate failed twice. Publish a higher-sequence authenticated launcher and reopen to recover automatically.");
-        var installer = new ReleaseInstaller(_launcherRoot, _trust, _metadataAndPayloads, null, currentLauncherVersion: _currentVersion);
+        var installer = new ReleaseInstaller(_launcherRoot, _trust, _metadataAndPayloads, null, targetType: "launcher", currentLauncherVersion: _currentVersion);
         // Recovery establishes which managed generation is active before comparing. Identity is by
         // descriptor hash, not by version text.
         RecoveryResult recovery = await installer.RecoverAsync(cancellationToken);
@@ -117,7 +117,7 @@ public sealed class SelfUpdateCoordinator
         // Once the entry was already swapped (AwaitingConfirmation), the candidate's helper is
         // used. Otherwise the helper comes from the generation recorded in the public entry state.
         string generation = journal.Phase == SelfUpdatePhase.AwaitingConfirmation ? journal.CandidateGeneration : entry.ActiveGeneration;
-        string helper = (await new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), currentLauncherVersion: _currentVersion).VerifyGenerationAsync(generation, cancellationToken)
+        string helper = (await new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), targetType: "launcher", currentLauncherVersion: _currentVersion).VerifyGenerationAsync(generation, cancellationToken)
             ?? throw new InvalidDataException("Pending launcher helper generation is untrusted.")).HelperEntryPointPath ?? throw new InvalidDataException("Pending launcher generation has no authenticated helper.");
         return new(SelfUpdateDisposition.RestartRequired, "A verified launcher update transaction will resume.", journal.TransactionId, helper);
     }
@@ -129,7 +129,7 @@ public sealed class SelfUpdateCoordinator
     private async Task<bool> TryFinalizeCommittedAsync(SelfUpdateJournal journal, CancellationToken cancellationToken)
     {
         if (journal.Phase != SelfUpdatePhase.AwaitingConfirmation) return false;
-        RecoveryResult recovery = await new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), currentLauncherVersion: _currentVersion).RecoverAsync(cancellationToken);
+        RecoveryResult recovery = await new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), targetType: "launcher", currentLauncherVersion: _currentVersion).RecoverAsync(cancellationToken);
         InstalledRelease? active = recovery.Active;
         if (active is null || active.GenerationId != journal.CandidateGeneration || !StringComparer.Ordinal.Equals(active.Release.DescriptorSha256, journal.CandidateDescriptorSha256)) return false;
         // Single throws unless the inventory has exactly one file with the launcher-executable
@@ -204,7 +204,7 @@ public sealed class SelfUpdateHelper
             // Failing here reaches the rollback before Attempts is incremented, so the attempt
             // count stays unchanged.
             gameLease = InstallationLock.AcquireForMutation(journal.GameRoot);
-            var installer = new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), currentLauncherVersion: _currentVersion);
+            var installer = new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), targetType: "launcher", currentLauncherVersion: _currentVersion);
             InstalledRelease candidate = await installer.VerifyGenerationAsync(journal.CandidateGeneration, cancellationToken) ?? throw new InvalidDataException("Helper rejected the prepared launcher generation.");
             if (!StringComparer.Ordinal.Equals(candidate.Release.DescriptorSha256, journal.CandidateDescriptorSha256)) throw new InvalidDataException("Prepared launcher receipt does not match the transaction.");
             // The prior generation is verified before the swap. If it is untrusted, the helper
@@ -256,7 +256,7 @@ public sealed class SelfUpdateHelper
     /// </summary>
     private async Task RollBackAsync(SelfUpdateJournal journal, string error, bool publicEntryChanged, CancellationToken cancellationToken)
     {
-        var installer = new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), currentLauncherVersion: _currentVersion);
+        var installer = new ReleaseInstaller(_launcherRoot, _trust, new UnavailablePayloadSource(), targetType: "launcher", currentLauncherVersion: _currentVersion);
         InstalledRelease? prior = null;
         // A prior generation that fails verification leaves prior as null, and the executable is
         // then not restored.

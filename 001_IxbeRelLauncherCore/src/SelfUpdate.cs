@@ -285,6 +285,41 @@ public static class SelfUpdateStore
             JsonSerializer.SerializeToUtf8Bytes(confirmation, StrictJson.Options));
     }
 
+    /// <summary>
+    /// True only when the confirmation file exists within the 1 &lt;&lt; 20 byte bound, parses
+    /// strictly, carries the journal's token, candidate generation and descriptor hash, and names a
+    /// process that still runs with the recorded start time. Every failure reads as not confirmed.
+    /// </summary>
+    public static bool IsConfirmed(string launcherRoot, SelfUpdateJournal journal)
+    {
+        try
+        {
+            string path = ConfirmationPath(launcherRoot, journal.TransactionId);
+            var info = new FileInfo(path);
+            if (!info.Exists || info.Length <= 0 || info.Length > 1 << 20)
+            {
+                return false;
+            }
+            StartupConfirmation confirmation = StrictJson.Parse<StartupConfirmation>(File.ReadAllBytes(path));
+            if (!StringComparer.Ordinal.Equals(confirmation.Token, journal.ConfirmationToken)
+                || !StringComparer.Ordinal.Equals(confirmation.CandidateGeneration, journal.CandidateGeneration)
+                || !StringComparer.Ordinal.Equals(confirmation.CandidateDescriptorSha256, journal.CandidateDescriptorSha256))
+            {
+                return false;
+            }
+            using Process process = Process.GetProcessById(confirmation.ProcessId);
+            // Linux derives a start time from the boot time, which each process reads with a
+            // few milliseconds of drift, so the recorded time need only match within a second.
+            return !process.HasExited
+                && Math.Abs(process.StartTime.ToUniversalTime().Ticks - confirmation.ProcessStartUtcTicks) < TimeSpan.TicksPerSecond;
+        }
+        catch (Exception cause) when (cause is IOException or InvalidDataException or ArgumentException
+            or InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
+    }
+
     private static void Validate(SelfUpdateJournal value)
     {
         string full;

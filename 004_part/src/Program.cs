@@ -2,8 +2,8 @@
  * Verifies the launcher generation that the self-update store marks as active and, when
  * verification succeeds, starts the app executable from that verified root with the caller's
  * arguments. Main reads the pointer and passes its active generation to ReleaseInstaller, whose
- * payload source throws on any download. It then checks the journal to forward a validating
- * transaction. Any exception ends with exit code 21; a successful start returns 0.
+ * payload source throws on any download. It then checks the journal to forward a transaction
+ * that awaits startup confirmation. Any exception ends with exit code 21; a successful start returns 0.
  */
 using System;
 using System.IO;
@@ -38,10 +38,8 @@ internal class Program
                     trust,
                     new BootstrapPayloadSource(),
                     null,
-                    minimumFormatVersion: 4,
-                    minimumFeatureMask: 3,
-                    currentVersion: updateVersion,
-                    channel: "launcher")
+                    targetType: "launcher",
+                    currentLauncherVersion: updateVersion)
                 .VerifyGenerationAsync(pointer.ActiveGeneration)
                 ?? throw new InvalidDataException("Stable launcher entry rejected the active signed generation.");
             var executable = Path.Combine(verified.RootPath, "IxbeRel.Launcher.App.exe");
@@ -56,7 +54,7 @@ internal class Program
                 // The id is forwarded only when the journal's candidate is exactly the generation
                 // just verified, compared ordinally.
                 if (journal is not null
-                    && journal.Phase == SelfUpdatePhase.Validating
+                    && journal.Phase == SelfUpdatePhase.AwaitingConfirmation
                     && string.Equals(
                         journal.CandidateGeneration,
                         pointer.ActiveGeneration,
