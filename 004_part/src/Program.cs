@@ -3,7 +3,8 @@
  * verification succeeds, starts the app executable from that verified root with the caller's
  * arguments. Main reads the pointer and passes its active generation to ReleaseInstaller, whose
  * payload source throws on any download. It then checks the journal to forward a transaction
- * that awaits startup confirmation. Any exception ends with exit code 21; a successful start returns 0.
+ * that awaits startup confirmation. Any exception ends with exit code 21; a successful start
+ * returns 0.
  */
 using System;
 using System.IO;
