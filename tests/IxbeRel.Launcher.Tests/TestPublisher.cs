@@ -15,6 +15,9 @@ internal sealed class TestPublisher : IReleasePayloadSource
     public const string KeyId = "test-key";
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
+    /// <summary>Taken once, so the same release is published with the same times on every call.</summary>
+    private readonly DateTimeOffset _now = DateTimeOffset.UtcNow;
+
     public TrustPolicy Trust => TrustPolicy.ForSyntheticTests(KeyId, _key.ExportSubjectPublicKeyInfo());
 
     /// <summary>Bytes served by absolute URL; a missing URL answers like a 404.</summary>
@@ -44,7 +47,7 @@ internal sealed class TestPublisher : IReleasePayloadSource
         {
             ["formatVersion"] = 1, ["keyId"] = KeyId, ["signatureAlgorithm"] = "ecdsa-p256-sha256", ["targetType"] = targetType,
             ["targetVersion"] = "1.0." + sequence, ["sequence"] = sequence, ["platform"] = "windows-x64",
-            ["publishedUtc"] = Utc(DateTimeOffset.UtcNow.AddHours(-1)), ["expiresUtc"] = Utc(DateTimeOffset.UtcNow.AddDays(1)),
+            ["publishedUtc"] = Utc(_now.AddHours(-1)), ["expiresUtc"] = Utc(_now.AddDays(1)),
             ["minimumLauncherContractVersion"] = 1, ["minimumLauncherVersion"] = "1.0.0", ["contentBaseUrl"] = contentBase,
             ["game"] = game ? new JsonObject { ["releaseId"] = "r1", ["clientBuildId"] = "b1", ["botVersion"] = "1", ["assetsRevision"] = "a1", ["protocolVersion"] = 1, ["tibiaVersion"] = 1, ["admissionVersion"] = 0, ["botApiVersion"] = 1, ["dataSchemaVersion"] = 1 } : null,
             ["launcher"] = game ? null : new JsonObject { ["discoveryFormatVersion"] = 1, ["entryPoint"] = "IxbeRel.Launcher.exe", ["helperEntryPoint"] = "IxbeRel.Launcher.Helper.exe" },
@@ -69,7 +72,7 @@ internal sealed class TestPublisher : IReleasePayloadSource
         return new JsonObject
         {
             ["discoveryFormatVersion"] = 1, ["keyId"] = KeyId, ["signatureAlgorithm"] = "ecdsa-p256-sha256", ["targetType"] = "launcher",
-            ["sequence"] = sequence, ["expiresUtc"] = Utc(DateTimeOffset.UtcNow.AddDays(1)), ["minimumLauncherContractVersion"] = 1,
+            ["sequence"] = sequence, ["expiresUtc"] = Utc(_now.AddDays(1)), ["minimumLauncherContractVersion"] = 1,
             ["minimumLauncherVersion"] = "1.0.0", ["launcherDescriptorUrl"] = "https://updates.test/launcher-release.json",
             ["launcherDescriptorSignatureUrl"] = "https://updates.test/launcher-release.sig"
         };
