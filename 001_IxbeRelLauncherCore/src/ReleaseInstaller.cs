@@ -381,10 +381,12 @@ public sealed class ReleaseInstaller
         InstalledRelease? active = null, previous = null;
         if (state is not null)
         {
-            if (state.Phase == ActivationPhase.Activating && state.CandidateGeneration is not null)
-                valid.TryGetValue(state.CandidateGeneration, out active);
+            // A candidate that verifies takes over as a completed activation would, so the prior
+            // active generation becomes previous.
+            if (state.Phase == ActivationPhase.Activating && state.CandidateGeneration is not null && valid.TryGetValue(state.CandidateGeneration, out active) && state.ActiveGeneration is not null)
+                valid.TryGetValue(state.ActiveGeneration, out previous);
             if (active is null && state.ActiveGeneration is not null) valid.TryGetValue(state.ActiveGeneration, out active);
-            if (state.PreviousGeneration is not null) valid.TryGetValue(state.PreviousGeneration, out previous);
+            if (previous is null && state.PreviousGeneration is not null) valid.TryGetValue(state.PreviousGeneration, out previous);
         }
         if (active is null && _targetType == "game")
         {

@@ -13,8 +13,13 @@ public sealed class ReleaseInstallerTests : IActivationObserver, IProgress<Insta
     private readonly string _root = TestPublisher.TempDirectory();
     private readonly List<ActivationCheckpoint> _checkpoints = [];
     private readonly List<InstallProgress> _progress = [];
+    private ActivationCheckpoint? _stopAt;
 
-    void IActivationObserver.Reached(ActivationCheckpoint checkpoint) => _checkpoints.Add(checkpoint);
+    void IActivationObserver.Reached(ActivationCheckpoint checkpoint)
+    {
+        _checkpoints.Add(checkpoint);
+        if (checkpoint == _stopAt) throw new OperationCanceledException("Stopped at " + checkpoint);
+    }
 
     void IProgress<InstallProgress>.Report(InstallProgress value)
     {
@@ -63,6 +68,19 @@ public sealed class ReleaseInstallerTests : IActivationObserver, IProgress<Insta
         // A tampered file makes the generation untrusted, so recovery falls back to the other one.
         File.WriteAllText(Path.Combine(second.Active.RootPath, "game.exe"), "bad");
         Assert.Equal(first.Active.GenerationId, (await Installer().RecoverAsync()).Active!.GenerationId);
+    }
+
+    [Fact]
+    public async Task Recovery_after_a_stop_between_promotion_and_stable_state_keeps_the_prior_active_as_previous()
+    {
+        await InstallAsync(1, "package");
+        var second = await InstallAsync(2, "package two");
+        _stopAt = ActivationCheckpoint.GenerationPromoted;
+        await Assert.ThrowsAsync<OperationCanceledException>(() => InstallAsync(3, "package three"));
+        var recovery = await Installer().RecoverAsync();
+        Assert.Equal(second.Active.GenerationId, recovery.Previous!.GenerationId);
+        Assert.True(Directory.Exists(second.Active.RootPath));
+        Assert.Equal("package three", File.ReadAllText(Path.Combine(recovery.Active!.RootPath, "game.pkg")));
     }
 
     [Fact]
