@@ -22,7 +22,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     /// A null version falls back to 1.0.0, the same floor ValidateMinimum uses. An unparsable
     /// string fails construction rather than a later check.
     /// </summary>
-    private readonly Version _currentLauncherVersion = Version.TryParse(currentLauncherVersion ?? "1.0.0", out var current)
+    private readonly Version _currentLauncherVersion = Version.TryParse(currentLauncherVersion ?? ReleaseContract.CurrentLauncherVersion, out var current)
         ? current
         : throw new ArgumentException("Current launcher version is invalid.", nameof(currentLauncherVersion));
     /// <summary>
@@ -76,7 +76,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
         BoundInput(descriptorBytes, signatureBytes);
         var descriptor = StrictJson.Parse<LauncherDiscovery>(descriptorBytes);
         VerifySignature(descriptor.KeyId, descriptor.SignatureAlgorithm, descriptorBytes, signatureBytes);
-        if (descriptor.DiscoveryFormatVersion != 1 || descriptor.TargetType != "launcher")
+        if (descriptor.DiscoveryFormatVersion != ReleaseContract.DiscoveryFormatVersion || descriptor.TargetType != "launcher")
             throw new InvalidDataException("Unsupported launcher discovery contract.");
         RequireSequence(descriptor.Sequence);
         // Discovery has no publishedUtc, so only expiry is checked.
@@ -94,9 +94,9 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     {
         // These bounds run before parsing or verification: descriptors must be 2 to 4194304 bytes
         // (4 MiB), signatures 64 to 256 bytes.
-        if (descriptorBytes.Length is < 2 or > 4194304)
+        if (descriptorBytes.Length is < 2 or > ReleaseContract.MaxMetadataBytes)
             throw new InvalidDataException("Metadata size is outside the accepted bound.");
-        if (signatureBytes.Length is < 64 or > 256)
+        if (signatureBytes.Length is < 64 or > ReleaseContract.MaxSignatureBytes)
             throw new CryptographicException("Detached signature size is invalid.");
     }
 
@@ -105,7 +105,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
         // Key id and algorithm come from the not yet verified descriptor, so they are only
         // compared with the single configured trust root, and a mismatch is rejected before any
         // key is loaded.
-        if (!StringComparer.Ordinal.Equals(keyId, _trust.KeyId) || !StringComparer.Ordinal.Equals(algorithm, "ecdsa-p256-sha256"))
+        if (!StringComparer.Ordinal.Equals(keyId, _trust.KeyId) || !StringComparer.Ordinal.Equals(algorithm, ReleaseContract.SignatureAlgorithm))
             throw new CryptographicException("Metadata selected an unavailable trust root or algorithm.");
         using var ecdsa = ECDsa.Create();
         ecdsa.ImportSubjectPublicKeyInfo(_trust.SubjectPublicKeyInfo, out var read);
@@ -121,7 +121,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     /// </summary>
     private void ValidateCommon(ReleaseDescriptor descriptor, DateTimeOffset now, string? expectedTargetType)
     {
-        if (descriptor.FormatVersion != 1)
+        if (descriptor.FormatVersion != ReleaseContract.FormatVersion)
             throw new InvalidDataException("Unsupported release descriptor format.");
         // A null expectedTargetType accepts either target; otherwise the match is exact and
         // case-sensitive.
@@ -129,7 +129,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
             throw new InvalidDataException("Release target type does not match the requested target.");
         RequireIdentifier(descriptor.TargetVersion, "targetVersion");
         RequireSequence(descriptor.Sequence);
-        if (!StringComparer.Ordinal.Equals(descriptor.Platform, "windows-x64"))
+        if (!StringComparer.Ordinal.Equals(descriptor.Platform, ReleaseContract.Platform))
             throw new InvalidDataException("Unsupported release platform.");
         ValidateExpiration(descriptor.ExpiresUtc, descriptor.PublishedUtc, now);
         ValidateMinimum(descriptor.MinimumLauncherContractVersion, descriptor.MinimumLauncherVersion);
@@ -145,10 +145,10 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     private static void ValidateInventory(ReleaseDescriptor descriptor)
     {
         var inventory = descriptor.Inventory ?? throw new InvalidDataException("Release inventory is required.");
-        if (inventory.SchemaVersion != 1 || !IsSha256(inventory.ManifestSha256) || inventory.Platform != "windows-x64")
+        if (inventory.SchemaVersion != 1 || !IsSha256(inventory.ManifestSha256) || inventory.Platform != ReleaseContract.Platform)
             throw new InvalidDataException("Release inventory identity is invalid.");
         var files = inventory.Files ?? throw new InvalidDataException("Release files are required.");
-        if (files.Count is < 1 or > 20000)
+        if (files.Count is < 1 or > ReleaseContract.MaxFiles)
             throw new InvalidDataException("Release file count is outside the accepted bound.");
         long bytes = 0;
         string? previous = null;
@@ -183,10 +183,10 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
             }
             // Each file may be up to 16 GiB (17179869184). The running total is capped at 64 GiB
             // and checked after every addition, so it stays far below long overflow.
-            if (file.Size is < 0 or > 17179869184L || !IsSha256(file.Sha256) || !roles.Contains(file.Role))
+            if (file.Size is < 0 or > ReleaseContract.MaxFileBytes || !IsSha256(file.Sha256) || !roles.Contains(file.Role))
                 throw new InvalidDataException("Release file metadata is invalid.");
             bytes = checked(bytes + file.Size);
-            if (bytes > 68719476736L)
+            if (bytes > ReleaseContract.MaxReleaseBytes)
                 throw new InvalidDataException("Release byte count exceeds the accepted bound.");
         }
         if (descriptor.TargetType == "game")
@@ -230,14 +230,14 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
         if (descriptor.Launcher == null || descriptor.Game != null || inventory.ReleaseId != null || inventory.BotVersion != null
             || inventory.ClientBuildId != null || inventory.ClientVersion.HasValue || inventory.AssetsRevision != null)
             throw new InvalidDataException("Launcher metadata contains a fake or mixed game identity.");
-        if (descriptor.Launcher.DiscoveryFormatVersion != 1)
+        if (descriptor.Launcher.DiscoveryFormatVersion != ReleaseContract.DiscoveryFormatVersion)
             throw new InvalidDataException("Unsupported launcher discovery version.");
         ValidatePath(descriptor.Launcher.EntryPoint);
         if (descriptor.Launcher.HelperEntryPoint != null) ValidatePath(descriptor.Launcher.HelperEntryPoint);
         // Both entry points must equal these exact names, so a helper entry point is required in
         // practice.
-        if (!StringComparer.Ordinal.Equals(descriptor.Launcher.EntryPoint, "IxbeRel.Launcher.exe")
-            || !StringComparer.Ordinal.Equals(descriptor.Launcher.HelperEntryPoint, "IxbeRel.Launcher.Helper.exe"))
+        if (!StringComparer.Ordinal.Equals(descriptor.Launcher.EntryPoint, ReleaseContract.StableEntryPoint)
+            || !StringComparer.Ordinal.Equals(descriptor.Launcher.HelperEntryPoint, ReleaseContract.HelperEntryPoint))
             throw new InvalidDataException("Launcher entry points do not match the stable L3 bootstrap contract.");
         if (files.Count(file => file.Role == "launcher-executable" && file.Path == descriptor.Launcher.EntryPoint) != 1)
             throw new InvalidDataException("Launcher entry point is not bound as the launcher executable.");
@@ -245,7 +245,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
             throw new InvalidDataException("Launcher helper is not bound as a helper file.");
         // The app executable must be listed under the runtime-dependency role, not
         // launcher-executable.
-        if (files.Count(file => file.Path == "IxbeRel.Launcher.App.exe" && file.Role == "runtime-dependency") != 1)
+        if (files.Count(file => file.Path == ReleaseContract.ApplicationEntryPoint && file.Role == "runtime-dependency") != 1)
             throw new InvalidDataException("Launcher application entry point is not bound as a runtime dependency.");
     }
 
@@ -278,7 +278,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
         // The required version must lie between 1.0.0 and the current version, inclusive. With
         // current 1.2.0, a requirement of 1.2.0 passes and 1.3 fails. Version compares missing
         // parts as lower, so 1.0 counts as below 1.0.0 and is rejected.
-        if (!Version.TryParse(launcherVersion, out var required) || !Version.TryParse("1.0.0", out var supported) || required < supported || required > _currentLauncherVersion)
+        if (!Version.TryParse(launcherVersion, out var required) || !Version.TryParse(ReleaseContract.OldestSupportedLauncherVersion, out var supported) || required < supported || required > _currentLauncherVersion)
             throw new InvalidDataException("Release requires a newer launcher.");
     }
 
@@ -286,7 +286,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     {
         // Length is checked before parsing. A null value fails here, which ValidateContentBase
         // relies on before it constructs its own Uri.
-        if (value == null || value.Length > 2048 || !Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment))
+        if (value == null || value.Length > ReleaseContract.MaxUrlCharacters || !Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment))
             throw new InvalidDataException($"{field} must be an absolute HTTPS URL without credentials or fragment.");
     }
 
@@ -307,7 +307,7 @@ public sealed partial class ContractValidator(TrustPolicy trust, SequenceStore s
     /// </summary>
     internal static void ValidatePath(string value)
     {
-        if (string.IsNullOrEmpty(value) || value.Length > 240 || System.Text.Encoding.UTF8.GetByteCount(value) > 240
+        if (string.IsNullOrEmpty(value) || value.Length > 240 || System.Text.Encoding.UTF8.GetByteCount(value) > ReleaseContract.MaxPathUtf8Bytes
             || value[0] == '/' || value.Contains('\\') || value.Contains(':') || value.IndexOfAny(['*', '?', '"', '<', '>', '|']) >= 0 || value.Any(char.IsControl))
             throw new InvalidDataException("Release path is unsafe or too long.");
         if (value.Split('/').Any(part => part is "" or "." or ".." || part.EndsWith(' ') || part.EndsWith('.') || IsReserved(part)))

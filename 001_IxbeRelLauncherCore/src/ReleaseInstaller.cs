@@ -73,8 +73,8 @@ public sealed class ReleaseInstaller
         string? currentLauncherVersion = null)
     {
         if (targetType is not ("game" or "launcher")) throw new ArgumentOutOfRangeException(nameof(targetType));
-        if (concurrency is < 1 or > 8) throw new ArgumentOutOfRangeException(nameof(concurrency));
-        if (retries is < 1 or > 5) throw new ArgumentOutOfRangeException(nameof(retries));
+        if (concurrency is < 1 or > InstallationLimits.MaxConcurrency) throw new ArgumentOutOfRangeException(nameof(concurrency));
+        if (retries is < 1 or > InstallationLimits.MaxRetries) throw new ArgumentOutOfRangeException(nameof(retries));
         var timeout = attemptTimeout ?? TimeSpan.FromSeconds(45);
         if (timeout < TimeSpan.FromMilliseconds(10) || timeout > TimeSpan.FromMinutes(5))
             throw new ArgumentOutOfRangeException(nameof(attemptTimeout));
@@ -93,7 +93,7 @@ public sealed class ReleaseInstaller
         _observer = activationObserver;
         _attemptTimeout = timeout;
         _targetType = targetType;
-        _currentLauncherVersion = currentLauncherVersion ?? "1.0.0";
+        _currentLauncherVersion = currentLauncherVersion ?? ReleaseContract.CurrentLauncherVersion;
     }
 
     /// <summary>
@@ -632,7 +632,7 @@ public sealed class ReleaseInstaller
         {
             if (!File.Exists(_activationPath)) return null;
             var info = new FileInfo(_activationPath);
-            if (info.Length <= 0 || info.Length > 1024 * 1024) return null;
+            if (info.Length <= 0 || info.Length > InstallationLimits.MaxStateBytes) return null;
             var state = StrictJson.Parse<ActivationState>(File.ReadAllBytes(_activationPath));
             return state.SchemaVersion == 1 && Enum.IsDefined(state.Phase) && ValidGeneration(state.ActiveGeneration) &&
                 ValidGeneration(state.PreviousGeneration) && ValidGeneration(state.CandidateGeneration) &&
@@ -671,8 +671,8 @@ public sealed class ReleaseInstaller
     /// </summary>
     private static long EstimateRequiredDiskBytes(IEnumerable<ReleaseFile> missingFiles, long receiptBytes)
     {
-        const long clusterBytes = 64 * 1024;
-        const long safetyReserveBytes = 1024 * 1024;
+        const long clusterBytes = InstallationLimits.ConservativeAllocationUnitBytes;
+        const long safetyReserveBytes = InstallationLimits.DiskSafetyBytes;
         var directories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long required = checked(safetyReserveBytes + receiptBytes * 2 + clusterBytes);
         foreach (var file in missingFiles)
@@ -765,9 +765,9 @@ public sealed class ReleaseInstaller
                 warnings.Add("Cleanup could not remove generation " + id + ": " + exception.Message);
             }
         }
-        // Skip(2) keeps the two most recently written trees; with five staging trees, only the
+        // The skip keeps the two most recently written trees; with five staging trees, only the
         // three oldest are considered.
-        foreach (var directory in Directory.EnumerateDirectories(_staging).OrderByDescending(Directory.GetLastWriteTimeUtc).ToArray().Skip(2))
+        foreach (var directory in Directory.EnumerateDirectories(_staging).OrderByDescending(Directory.GetLastWriteTimeUtc).ToArray().Skip(InstallationLimits.MaxRetainedStagingTrees))
         {
             cancellationToken.ThrowIfCancellationRequested();
             var id = Path.GetFileName(directory);

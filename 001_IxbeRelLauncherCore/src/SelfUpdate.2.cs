@@ -53,7 +53,7 @@ public sealed class SelfUpdateCoordinator
             // check falls through to normal discovery. A Failed journal, or one with two attempts,
             // is only remembered for the Blocked comparison below. Any other journal is resumed.
             if (await TryFinalizeCommittedAsync(existing, cancellationToken)) { }
-            else if (existing.Phase == SelfUpdatePhase.Failed || existing.Attempts >= 2) failed = existing;
+            else if (existing.Phase == SelfUpdatePhase.Failed || existing.Attempts >= SelfUpdateLimits.MaxAttempts) failed = existing;
             else return await ResumeAsync(existing, cancellationToken);
         }
         // One validator serves both verifications, so the discovery notice and the descriptor are
@@ -62,8 +62,8 @@ public sealed class SelfUpdateCoordinator
         VerifiedDiscovery discovery = validator.VerifyDiscovery(discoveryBytes, discoverySignature, DateTimeOffset.UtcNow);
         // The descriptor may be up to 4 MiB and its signature at most 256 bytes. Anything larger,
         // or empty, throws before verification.
-        byte[] descriptorBytes = await ReadBoundedAsync(new Uri(discovery.Discovery.LauncherDescriptorUrl), 4 * 1024 * 1024, cancellationToken);
-        byte[] signatureBytes = await ReadBoundedAsync(new Uri(discovery.Discovery.LauncherDescriptorSignatureUrl), 256, cancellationToken);
+        byte[] descriptorBytes = await ReadBoundedAsync(new Uri(discovery.Discovery.LauncherDescriptorUrl), ReleaseContract.MaxMetadataBytes, cancellationToken);
+        byte[] signatureBytes = await ReadBoundedAsync(new Uri(discovery.Discovery.LauncherDescriptorSignatureUrl), ReleaseContract.MaxSignatureBytes, cancellationToken);
         VerifiedRelease verified = validator.VerifyRelease(descriptorBytes, signatureBytes, DateTimeOffset.UtcNow, "launcher");
         // Requiring equal sequences binds the downloaded descriptor to the signed discovery notice
         // that named its URLs.
@@ -112,7 +112,7 @@ public sealed class SelfUpdateCoordinator
     /// </summary>
     private async Task<SelfUpdateCheckResult> ResumeAsync(SelfUpdateJournal journal, CancellationToken cancellationToken)
     {
-        if (journal.Phase == SelfUpdatePhase.Failed || journal.Attempts >= 2) return new(SelfUpdateDisposition.Blocked, "The launcher update failed repeatedly and automatic restart is blocked. Retry remains recoverable after operator review.");
+        if (journal.Phase == SelfUpdatePhase.Failed || journal.Attempts >= SelfUpdateLimits.MaxAttempts) return new(SelfUpdateDisposition.Blocked, "The launcher update failed repeatedly and automatic restart is blocked. Retry remains recoverable after operator review.");
         PublicEntryState entry = SelfUpdateStore.ReadPublicEntry(_launcherRoot);
         // Once the entry was already swapped (AwaitingConfirmation), the candidate's helper is
         // used. Otherwise the helper comes from the generation recorded in the public entry state.
@@ -135,7 +135,7 @@ public sealed class SelfUpdateCoordinator
         // Single throws unless the inventory has exactly one file with the launcher-executable
         // role.
         ReleaseFile launcher = active.Release.Descriptor.Inventory.Files.Single(file => file.Role == "launcher-executable");
-        if (!await SafeFileSystem.MatchesAsync(Path.Combine(_launcherRoot, "IxbeRel.Launcher.exe"), launcher, cancellationToken)) return false;
+        if (!await SafeFileSystem.MatchesAsync(Path.Combine(_launcherRoot, ReleaseContract.StableEntryPoint), launcher, cancellationToken)) return false;
         // The public entry is recorded before the journal is cleared. If the process stops in
         // between, the next check repeats this finalization.
         SelfUpdateStore.WritePublicEntry(_launcherRoot, active.GenerationId);
@@ -178,7 +178,7 @@ public sealed class SelfUpdateHelper
     /// and a version of "1.0.0".
     /// </summary>
     public SelfUpdateHelper(string launcherRoot, TrustPolicy trust, ISelfUpdateProcessStarter? starter = null, string? currentLauncherVersion = null, ISelfUpdateConfirmationProbe? confirmationProbe = null)
-    { _launcherRoot = Path.GetFullPath(launcherRoot); _trust = trust; _starter = starter ?? new DefaultSelfUpdateProcessStarter(); _currentVersion = currentLauncherVersion ?? "1.0.0"; _confirmationProbe = confirmationProbe ?? new LiveSelfUpdateConfirmationProbe(); }
+    { _launcherRoot = Path.GetFullPath(launcherRoot); _trust = trust; _starter = starter ?? new DefaultSelfUpdateProcessStarter(); _currentVersion = currentLauncherVersion ?? ReleaseContract.CurrentLauncherVersion; _confirmationProbe = confirmationProbe ?? new LiveSelfUpdateConfirmationProbe(); }
 
     /// <summary>
     /// Returns true after the candidate confirms startup and is selected. Returns false after a
@@ -191,7 +191,7 @@ public sealed class SelfUpdateHelper
         if (!StringComparer.Ordinal.Equals(journal.TransactionId, transactionId)) throw new InvalidDataException("Helper transaction does not match the journal.");
         // These checks run before anything is locked or changed, so a blocked or mismatched
         // transaction throws without rollback.
-        if (journal.Phase == SelfUpdatePhase.Failed || journal.Attempts >= 2) throw new InvalidOperationException("Self-update retry limit has been reached.");
+        if (journal.Phase == SelfUpdatePhase.Failed || journal.Attempts >= SelfUpdateLimits.MaxAttempts) throw new InvalidOperationException("Self-update retry limit has been reached.");
         LauncherInstanceLease? instance = null;
         IDisposable? gameLease = null;
         bool publicEntryChanged = false;
@@ -263,7 +263,7 @@ public sealed class SelfUpdateHelper
         if (journal.PriorGeneration is not null) prior = await installer.VerifyGenerationAsync(journal.PriorGeneration, cancellationToken);
         // The message is capped at 512 characters. The phase becomes Failed on the second attempt
         // and AwaitingRestart before that.
-        journal.LastError = error.Length <= 512 ? error : error[..512]; journal.Phase = journal.Attempts >= 2 ? SelfUpdatePhase.Failed : SelfUpdatePhase.AwaitingRestart;
+        journal.LastError = error.Length <= 512 ? error : error[..512]; journal.Phase = journal.Attempts >= SelfUpdateLimits.MaxAttempts ? SelfUpdatePhase.Failed : SelfUpdatePhase.AwaitingRestart;
         // The journal is saved before touching the executable, so the failure is recorded even if
         // the restore below fails.
         SelfUpdateStore.WriteJournal(_launcherRoot, journal);
@@ -284,7 +284,7 @@ public sealed class SelfUpdateHelper
     /// </summary>
     private void ReplacePublicEntry(string signedSource)
     {
-        string entry = Path.Combine(_launcherRoot, "IxbeRel.Launcher.exe");
+        string entry = Path.Combine(_launcherRoot, ReleaseContract.StableEntryPoint);
         if (SafeFileSystem.IsReparse(entry)) throw new InvalidDataException("Stable launcher entry is a reparse point.");
         string replacement = entry + ".new"; SelfUpdateStore.TryDelete(replacement); File.Copy(signedSource, replacement, true); File.Move(replacement, entry, true);
     }
@@ -295,7 +295,7 @@ public sealed class SelfUpdateHelper
     /// </summary>
     private void StartStableEntry(SelfUpdateJournal journal)
     {
-        string entry = Path.Combine(_launcherRoot, "IxbeRel.Launcher.exe");
+        string entry = Path.Combine(_launcherRoot, ReleaseContract.StableEntryPoint);
         var start = new ProcessStartInfo { FileName = entry, WorkingDirectory = _launcherRoot, UseShellExecute = false };
         foreach (string argument in journal.RestartArguments) start.ArgumentList.Add(argument);
         start.ArgumentList.Add("--self-update-transaction=" + journal.TransactionId);

@@ -185,7 +185,7 @@ public static class SelfUpdateStore
 
     /// <summary>
     /// A missing journal returns null, meaning no transaction is pending. A file that exists but is
-    /// empty or larger than 1 &lt;&lt; 20 (1,048,576) bytes throws.
+    /// empty or larger than InstallationLimits.MaxStateBytes (1,048,576) bytes throws.
     /// </summary>
     public static SelfUpdateJournal? ReadJournal(string launcherRoot)
     {
@@ -195,7 +195,7 @@ public static class SelfUpdateStore
             return null;
         }
         var info = new FileInfo(path);
-        if (info.Length <= 0 || info.Length > 1 << 20)
+        if (info.Length <= 0 || info.Length > InstallationLimits.MaxStateBytes)
         {
             throw new InvalidDataException("Self-update journal is invalid.");
         }
@@ -212,7 +212,7 @@ public static class SelfUpdateStore
     {
         string path = PublicEntryPath(launcherRoot);
         var info = new FileInfo(path);
-        if (!info.Exists || info.Length <= 0 || info.Length > 1 << 20)
+        if (!info.Exists || info.Length <= 0 || info.Length > InstallationLimits.MaxStateBytes)
         {
             throw new InvalidDataException("Stable launcher entry state is missing or invalid.");
         }
@@ -286,7 +286,7 @@ public static class SelfUpdateStore
     }
 
     /// <summary>
-    /// True only when the confirmation file exists within the 1 &lt;&lt; 20 byte bound, parses
+    /// True only when the confirmation file exists within the InstallationLimits.MaxStateBytes bound, parses
     /// strictly, carries the journal's token, candidate generation and descriptor hash, and names a
     /// process that still runs with the recorded start time. Every failure reads as not confirmed.
     /// </summary>
@@ -296,7 +296,7 @@ public static class SelfUpdateStore
         {
             string path = ConfirmationPath(launcherRoot, journal.TransactionId);
             var info = new FileInfo(path);
-            if (!info.Exists || info.Length <= 0 || info.Length > 1 << 20)
+            if (!info.Exists || info.Length <= 0 || info.Length > InstallationLimits.MaxStateBytes)
             {
                 return false;
             }

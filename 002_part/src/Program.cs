@@ -65,7 +65,7 @@ internal class Program
             }
 
             var trust = TrustPolicy.ForOwner();
-            var appVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+            var appVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
             var applyer = new SelfUpdateHelper(installRoot, trust, null, appVersion, null);
 
             return await applyer.ApplyAsync(transactionId).ConfigureAwait(false) ? 0 : 33;

@@ -53,7 +53,7 @@ public sealed record LaunchOptions(
     public bool HasLauncherDiscovery => LauncherDiscoveryPath is not null || LauncherDiscoveryUrl is not null;
 
     public string CurrentLauncherVersion =>
-        System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+        System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
 
     public static LaunchOptions Parse(IEnumerable<string> arguments)
     {
@@ -148,14 +148,14 @@ public sealed record LaunchOptions(
     {
         if (LauncherDiscoveryPath is not null)
         {
-            byte[] discovery = await ReadBoundedFileAsync(LauncherDiscoveryPath, 4 * 1024 * 1024);
-            byte[] signature = await ReadBoundedFileAsync(LauncherDiscoverySignaturePath, 256);
+            byte[] discovery = await ReadBoundedFileAsync(LauncherDiscoveryPath, ReleaseContract.MaxMetadataBytes);
+            byte[] signature = await ReadBoundedFileAsync(LauncherDiscoverySignaturePath, ReleaseContract.MaxSignatureBytes);
             return (discovery, signature);
         }
         // One source serves both downloads and is disposed once both are read.
         using var source = new HttpReleasePayloadSource();
-        byte[] remote = await ReadBoundedUriAsync(source, LauncherDiscoveryUrl!, 4 * 1024 * 1024);
-        byte[] remoteSignature = await ReadBoundedUriAsync(source, LauncherDiscoverySignatureUrl!, 256);
+        byte[] remote = await ReadBoundedUriAsync(source, LauncherDiscoveryUrl!, ReleaseContract.MaxMetadataBytes);
+        byte[] remoteSignature = await ReadBoundedUriAsync(source, LauncherDiscoverySignatureUrl!, ReleaseContract.MaxSignatureBytes);
         return (remote, remoteSignature);
     }
 

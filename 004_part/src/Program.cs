@@ -30,7 +30,7 @@ internal class Program
             }
 
             var trust = TrustPolicy.ForOwner();
-            var updateVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+            var updateVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
             var pointer = SelfUpdateStore.ReadPublicEntry(launcherRoot);
             // A null result is treated as rejection, and the catch turns the throw into exit code
             // 21.
@@ -43,7 +43,7 @@ internal class Program
                     currentLauncherVersion: updateVersion)
                 .VerifyGenerationAsync(pointer.ActiveGeneration)
                 ?? throw new InvalidDataException("Stable launcher entry rejected the active signed generation.");
-            var executable = Path.Combine(verified.RootPath, "IxbeRel.Launcher.App.exe");
+            var executable = Path.Combine(verified.RootPath, ReleaseContract.ApplicationEntryPoint);
             var forwarded = args.ToList();
             // A transaction argument already supplied by the caller is kept as is, so the
             // journal's id is never added a second time.
