@@ -26,7 +26,7 @@ public sealed record LaunchOptions(
     bool UseSyntheticTestTrust,
     int? SmokeCloseMilliseconds,
     string? SyntheticPayloadRoot,
-    string? L2SmokeAction,
+    string? SmokeAction,
     int SyntheticPayloadDelayMilliseconds,
     string? LauncherDiscoveryPath,
     string? LauncherDiscoverySignaturePath,
@@ -34,7 +34,7 @@ public sealed record LaunchOptions(
     Uri? LauncherDiscoverySignatureUrl,
     string? LauncherFixtureRoot,
     string? SelfUpdateTransaction,
-    bool L4SmokePlay)
+    bool SmokePlay)
 {
     /// <summary>
     /// Parse never assigns this, so it stays null unless set through an object initializer or
@@ -62,11 +62,11 @@ public sealed record LaunchOptions(
         string? descriptor = null, signature = null, sequence = null, installation = null, user = null, root = null;
         bool synthetic = false;
         int? smoke = null;
-        string? fixtureRoot = null, l2 = null, lDiscovery = null, lDiscoverySignature = null;
+        string? fixtureRoot = null, smokeAction = null, launcherDiscovery = null, launcherDiscoverySignature = null;
         string? fixtureLauncher = null, transaction = null;
-        bool l4 = false;
+        bool smokePlay = false;
         int payloadDelay = 0;
-        Uri? lUrl = null, lSignatureUrl = null;
+        Uri? launcherDiscoveryUrl = null, launcherDiscoverySignatureUrl = null;
         foreach (string argument in arguments)
         {
             // Each slice index equals its prefix length ("--descriptor=" is 13 characters), and
@@ -86,8 +86,8 @@ public sealed record LaunchOptions(
             else if (argument.StartsWith("--launcher-discovery=", StringComparison.Ordinal)) throw new ArgumentException("Local discovery input is not compiled into this launcher.");
             else if (argument.StartsWith("--launcher-discovery-signature=", StringComparison.Ordinal)) throw new ArgumentException("Local discovery signature input is not compiled into this launcher.");
             else if (argument.StartsWith("--launcher-fixture-root=", StringComparison.Ordinal)) throw new ArgumentException("Local launcher payload input is not compiled into this launcher.");
-            else if (argument.StartsWith("--launcher-discovery-url=", StringComparison.Ordinal)) lUrl = ParseHttps(argument[25..]);
-            else if (argument.StartsWith("--launcher-discovery-signature-url=", StringComparison.Ordinal)) lSignatureUrl = ParseHttps(argument[35..]);
+            else if (argument.StartsWith("--launcher-discovery-url=", StringComparison.Ordinal)) launcherDiscoveryUrl = ParseHttps(argument[25..]);
+            else if (argument.StartsWith("--launcher-discovery-signature-url=", StringComparison.Ordinal)) launcherDiscoverySignatureUrl = ParseHttps(argument[35..]);
             else if (argument.StartsWith("--self-update-transaction=", StringComparison.Ordinal)) transaction = argument[26..];
             else if (argument.StartsWith("--l2-smoke-action=", StringComparison.Ordinal)) throw new ArgumentException("L2 smoke actions are not compiled into this launcher.");
             else if (argument == "--l4-smoke-play") throw new ArgumentException("L4 smoke Play is not compiled into this launcher.");
@@ -102,8 +102,8 @@ public sealed record LaunchOptions(
         if (descriptor is null != signature is null) throw new ArgumentException("Descriptor and signature must be supplied together.");
         // Requires each pair complete and forbids local and HTTPS discovery together, e.g. a lone
         // --launcher-discovery-url is rejected.
-        if ((lDiscovery is null != lDiscoverySignature is null) || (lUrl is null != lSignatureUrl is null) ||
-            (lDiscovery is not null && lUrl is not null))
+        if ((launcherDiscovery is null != launcherDiscoverySignature is null) || (launcherDiscoveryUrl is null != launcherDiscoverySignatureUrl is null) ||
+            (launcherDiscovery is not null && launcherDiscoveryUrl is not null))
             throw new ArgumentException("Launcher discovery and signature inputs must be one complete local or HTTPS pair.");
         // Unset folders default under the per-user local or roaming application-data folders.
         sequence ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -114,25 +114,25 @@ public sealed record LaunchOptions(
         user ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "X-Furia", "X-Furia", "X-Furia");
         // Beyond the switch guards, these checks enforce how smoke, fixture and discovery inputs
         // must combine.
-        if (l2 is not null && l2 is not ("install" or "repair" or "cancel"))
+        if (smokeAction is not null && smokeAction is not ("install" or "repair" or "cancel"))
             throw new ArgumentException("Unsupported L2 smoke action.");
-        if ((fixtureRoot is not null || l2 is not null || payloadDelay != 0) &&
+        if ((fixtureRoot is not null || smokeAction is not null || payloadDelay != 0) &&
             (!synthetic || fixtureRoot is null || descriptor is null))
             throw new ArgumentException("L2 smoke inputs require synthetic trust, payload, descriptor, and signature.");
-        if (l4 && (!synthetic || l2 != "install" || descriptor is null || fixtureRoot is null))
+        if (smokePlay && (!synthetic || smokeAction != "install" || descriptor is null || fixtureRoot is null))
             throw new ArgumentException("L4 smoke Play requires synthetic trust and the complete local install flow.");
-        if ((fixtureLauncher is not null || lDiscovery is not null) && (!synthetic || fixtureLauncher is null || lDiscovery is null))
+        if ((fixtureLauncher is not null || launcherDiscovery is not null) && (!synthetic || fixtureLauncher is null || launcherDiscovery is null))
             throw new ArgumentException("Local launcher discovery requires synthetic trust and a fixture root.");
         // With no discovery input given, both URLs fall back to a fixed stable-channel HTTPS pair.
-        if (!synthetic && lDiscovery is null && lUrl is null)
+        if (!synthetic && launcherDiscovery is null && launcherDiscoveryUrl is null)
         {
-            lUrl = new Uri("https://updates.launcher-host.example/downloads/launcher/stable/launcher-discovery.json");
-            lSignatureUrl = new Uri("https://updates.launcher-host.example/downloads/launcher/stable/launcher-discovery.sig");
+            launcherDiscoveryUrl = new Uri("https://updates.launcher-host.example/downloads/launcher/stable/launcher-discovery.json");
+            launcherDiscoverySignatureUrl = new Uri("https://updates.launcher-host.example/downloads/launcher/stable/launcher-discovery.sig");
         }
         // Arguments follow the record's positional order: fixtureRoot feeds SyntheticPayloadRoot
         // and fixtureLauncher feeds LauncherFixtureRoot.
-        return new LaunchOptions(descriptor, signature, sequence, installation, user, root, synthetic, smoke, fixtureRoot, l2,
-            payloadDelay, lDiscovery, lDiscoverySignature, lUrl, lSignatureUrl, fixtureLauncher, transaction, l4);
+        return new LaunchOptions(descriptor, signature, sequence, installation, user, root, synthetic, smoke, fixtureRoot, smokeAction,
+            payloadDelay, launcherDiscovery, launcherDiscoverySignature, launcherDiscoveryUrl, launcherDiscoverySignatureUrl, fixtureLauncher, transaction, smokePlay);
     }
 
     /// <summary>
