@@ -432,12 +432,9 @@ public sealed class SequenceStore
         var observations = StrictJson.Parse<Dictionary<string, SequenceObservation>>(File.ReadAllBytes(_path));
         foreach (KeyValuePair<string, SequenceObservation> entry in observations)
         {
-            var key = entry.Key ?? "";
-            bool keyInvalid = key.Length < 1 || key.Length > 64;
-
             // Every entry must have a 1 to 64 character scope, a sequence of at least 1 and a
             // valid SHA-256 descriptor hash. One bad entry rejects the whole state.
-            if (keyInvalid || entry.Value is null || entry.Value.Sequence < 1 || !ContractValidator.IsSha256(entry.Value.DescriptorSha256)) {
+            if (entry.Key.Length is < 1 or > 64 || entry.Value is null || entry.Value.Sequence < 1 || !ContractValidator.IsSha256(entry.Value.DescriptorSha256)) {
                 throw new InvalidDataException("Sequence state is invalid.");
             }
         }

@@ -248,7 +248,7 @@ public static class SelfUpdateStore
     {
         // Reading validates the current journal. If the journal is missing or belongs to another
         // transaction, this throws and leaves both files in place.
-        SelfUpdateJournal ? current = ReadJournal(launcherRoot);
+        SelfUpdateJournal? current = ReadJournal(launcherRoot);
         if (current is null || !StringComparer.Ordinal.Equals(current.TransactionId, transactionId))
         {
             throw new InvalidDataException("Self-update transaction changed before completion.");
@@ -286,8 +286,8 @@ public static class SelfUpdateStore
     }
 
     /// <summary>
-    /// True only when the confirmation file exists within the InstallationLimits.MaxStateBytes bound, parses
-    /// strictly, carries the journal's token, candidate generation and descriptor hash, and names a
+    /// True only when the confirmation file exists within the MaxStateBytes bound, parses strictly,
+    /// carries the journal's token, candidate generation and descriptor hash, and names a
     /// process that still runs with the recorded start time. Every failure reads as not confirmed.
     /// </summary>
     public static bool IsConfirmed(string launcherRoot, SelfUpdateJournal journal)

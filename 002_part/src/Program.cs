@@ -66,9 +66,9 @@ internal class Program
 
             var trust = TrustPolicy.ForOwner();
             var appVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
-            var applyer = new SelfUpdateHelper(installRoot, trust, null, appVersion, null);
+            var helper = new SelfUpdateHelper(installRoot, trust, null, appVersion, null);
 
-            return await applyer.ApplyAsync(transactionId).ConfigureAwait(false) ? 0 : 33;
+            return await helper.ApplyAsync(transactionId).ConfigureAwait(false) ? 0 : 33;
         }
         catch
         {

@@ -30,7 +30,7 @@ internal class Program
             }
 
             var trust = TrustPolicy.ForOwner();
-            var updateVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
+            var launcherVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? ReleaseContract.CurrentLauncherVersion;
             var pointer = SelfUpdateStore.ReadPublicEntry(launcherRoot);
             // A null result is treated as rejection, and the catch turns the throw into exit code
             // 21.
@@ -40,7 +40,7 @@ internal class Program
                     new BootstrapPayloadSource(),
                     null,
                     targetType: "launcher",
-                    currentLauncherVersion: updateVersion)
+                    currentLauncherVersion: launcherVersion)
                 .VerifyGenerationAsync(pointer.ActiveGeneration)
                 ?? throw new InvalidDataException("Stable launcher entry rejected the active signed generation.");
             var executable = Path.Combine(verified.RootPath, ReleaseContract.ApplicationEntryPoint);
