@@ -35,7 +35,7 @@ public sealed class ProgramTests
     public void Stable_entry_refuses_a_generation_signed_by_another_key_and_starts_nothing()
     {
         var root = TestPublisher.TempDirectory();
-        foreach (var file in Directory.GetFiles(Output("004_part"))) File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
+        foreach (var file in Directory.GetFiles(Output("IxbeRel.Launcher"))) File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
         var publisher = new TestPublisher();
         var generation = "generation-0123456789abcdef-01234567";
         var generationRoot = Directory.CreateDirectory(Path.Combine(root, "applications", generation)).FullName;
@@ -60,7 +60,7 @@ public sealed class ProgramTests
     [InlineData(35, "--transaction=0123456789abcdef")]
     public void Helper_refuses_a_missing_transaction_and_a_folder_outside_applications(int exitCode, params string[] arguments)
     {
-        Assert.Equal(exitCode, Run(Path.Combine(Output("002_part"), ReleaseContract.HelperEntryPoint), arguments).ExitCode);
+        Assert.Equal(exitCode, Run(Path.Combine(Output("IxbeRel.Launcher.Helper"), ReleaseContract.HelperEntryPoint), arguments).ExitCode);
     }
 
     [Fact]
@@ -72,7 +72,7 @@ public sealed class ProgramTests
         File.WriteAllBytes(Path.Combine(work, "release.json"), signed.Descriptor);
         File.WriteAllBytes(Path.Combine(work, "release.sig"), signed.Signature);
         // Nothing listens on port 1 of this machine, so the update host refuses the connection.
-        var (exitCode, output) = Run(Path.Combine(Output("003_IxbeRelLauncher"), ReleaseContract.ApplicationEntryPoint),
+        var (exitCode, output) = Run(Path.Combine(Output("IxbeRel.Launcher.App"), ReleaseContract.ApplicationEntryPoint),
             "--descriptor=" + Path.Combine(work, "release.json"), "--signature=" + Path.Combine(work, "release.sig"),
             "--installation-root=" + Path.Combine(work, "game"), "--sequence-store=" + Path.Combine(work, "sequences.json"),
             "--launcher-discovery-url=https://localhost:1/discovery.json", "--launcher-discovery-signature-url=https://localhost:1/discovery.sig",
